@@ -44,7 +44,7 @@ namespace EnableHyper_V
 
 
                 // The count is 2, one signal for each redirected stream (output and error).
-                Countdown countDown = new Countdown(2);
+                CountdownEvent countDown = new CountdownEvent(2);
                 StringBuilder sb = new StringBuilder();
                 proc.OutputDataReceived += (sender, outLine) =>
                 {
