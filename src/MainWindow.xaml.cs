@@ -13,21 +13,25 @@ namespace EnableHyper_V
             InitializeComponent();
         }
 
-        private static void RunCommands()
+        private static bool RunCommands()
         {
-            // Commands run one at a time, in list order. Return codes are ignored, so a failing
-            // command does not stop the ones after it.
+            // Commands run one at a time, in list order. A failing command does not stop the ones
+            // after it, but the result is true only if every command returned 0 or 3010 (success,
+            // restart needed).
+            bool succeeded = true;
             foreach (string command in lsCommands)
             {
-                RunCommand(command);
+                int exitCode = RunCommand(command);
+                succeeded &= exitCode == 0 || exitCode == 3010;
             }
+            return succeeded;
         }
 
         private static int RunCommand(string cmd)
         {
             try
             {
-                Process proc = new Process
+                using Process proc = new Process
                 {
                     StartInfo = { 
                         WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
@@ -57,7 +61,7 @@ namespace EnableHyper_V
                         }
                         catch (Exception ex)
                         {
-                            Console.WriteLine("Exception: {}", ex.ToString());
+                            Console.WriteLine("Exception: {0}", ex.ToString());
                         }
                     }
                     else
@@ -79,7 +83,7 @@ namespace EnableHyper_V
                         }
                         catch (Exception ex)
                         {
-                            Console.WriteLine("Exception: {}", ex.ToString());
+                            Console.WriteLine("Exception: {0}", ex.ToString());
                         }
                     }
                     else
@@ -124,7 +128,7 @@ namespace EnableHyper_V
             // back through Dispatcher.
             ThreadPool.QueueUserWorkItem(obj =>
             {
-                RunCommands();
+                bool succeeded = RunCommands();
                 String message = "The process completed successfully.\nWould you like to restart your PC for the changes to take effect?";
                 Dispatcher.Invoke(new Action(() =>
                 {
@@ -132,8 +136,12 @@ namespace EnableHyper_V
                     mProgressBar.Value = 100;
                     mProgressBarValue.Content = "100%";
                     mProgressBarValue.Visibility = Visibility.Visible;
-                    // This message shows whatever the commands returned.
-                    if (System.Windows.Forms.MessageBox.Show(message, "BrilaLix", System.Windows.Forms.MessageBoxButtons.OKCancel) == System.Windows.Forms.DialogResult.OK)
+                    if (!succeeded)
+                    {
+                        System.Windows.Forms.MessageBox.Show("One or more commands failed, so Hyper-V may not be enabled.", "BrilaLix");
+                    }
+                    // The restart is offered only when every command succeeded.
+                    else if (System.Windows.Forms.MessageBox.Show(message, "BrilaLix", System.Windows.Forms.MessageBoxButtons.OKCancel) == System.Windows.Forms.DialogResult.OK)
                     {
                         // The arguments /r /t 0 restart the computer at once.
                         System.Diagnostics.Process.Start("shutdown.exe", "/r /t 0");
@@ -142,8 +150,8 @@ namespace EnableHyper_V
                     {
                         Console.WriteLine("User chose not to restart");
                     }
-                    // The app exits whether or not the user chose to restart.
-                    Environment.Exit(0);
+                    // The app exits whether or not the user chose to restart, with 1 if a command failed.
+                    Environment.Exit(succeeded ? 0 : 1);
                     
                 }));
             });
