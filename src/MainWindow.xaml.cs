@@ -56,8 +56,7 @@ namespace EnableHyper_V
                     {
                         try
                         {
-                            string strOutTemp = outLine.Data;
-                            sb.AppendLine("OUT: " + strOutTemp);
+                            sb.AppendLine("OUT: " + outLine.Data);
                         }
                         catch (Exception ex)
                         {
@@ -78,8 +77,7 @@ namespace EnableHyper_V
                     {
                         try
                         {
-                            string strOutTemp = outLine.Data;
-                            sb.AppendLine("ERR" + strOutTemp);
+                            sb.AppendLine("ERR" + outLine.Data);
                         }
                         catch (Exception ex)
                         {
